@@ -1,0 +1,11 @@
+namespace QuareFen.GA4Analytics.Constants;
+
+public static class SaveFile
+{
+  public const string AutoSave = "autosave";
+  public const string FileMenu = "file_menu";
+  public const string Share = "share";
+  public const string ChangeFileType = "change_filetype";
+  public const string SaveACopy = "save_a_copy";
+  public const string SaveNewFile = "save_new_file";
+}

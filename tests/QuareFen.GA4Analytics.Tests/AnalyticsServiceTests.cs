@@ -163,4 +163,19 @@ public class AnalyticsServiceTests
         time.Advance(TimeSpan.FromMinutes(1));
         WaitUntil(() => ReadSessionFile(folder).LastActive == start + 60);
     }
+
+    [Fact]
+    public void Dispose_PersistsEveryEventQueuedJustBefore()
+    {
+        handler.Respond = FakeGa4Handler.Fail;
+        using (var service = NewService())
+        {
+            for (int i = 0; i < 5; i++)
+                service.SendEvent(Request($"queued_{i}", time), Config);
+        }
+
+        string pending = File.ReadAllText(PendingEventsFile);
+        for (int i = 0; i < 5; i++)
+            Assert.Contains($"\"queued_{i}\"", pending);
+    }
 }

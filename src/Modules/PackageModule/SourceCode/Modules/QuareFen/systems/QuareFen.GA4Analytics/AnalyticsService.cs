@@ -89,6 +89,7 @@ namespace QuareFen.GA4Analytics
         private HttpClient httpClient;
         private readonly object startLock = new();
         private bool started;
+        private Task stampingTask;
 
         // ── Event store ──
 
@@ -223,7 +224,7 @@ namespace QuareFen.GA4Analytics
                 if (started)
                     return;
                 started = true;
-                Task.Run(() => StampingLoopAsync());
+                stampingTask = Task.Run(() => StampingLoopAsync());
                 Task.Run(() => SendingLoopAsync());
             }
         }
@@ -311,6 +312,10 @@ namespace QuareFen.GA4Analytics
             }
             finally
             {
+                // Stamp and hand on the events still queued when shutdown was requested.
+                if (session != null)
+                    DrainMessages(channel.Reader, session, wasActive);
+
                 // Flush session state to disk before shutting down.
                 session?.Shutdown();
                 sessionFile?.Dispose();
@@ -424,6 +429,9 @@ namespace QuareFen.GA4Analytics
             }
             finally
             {
+                // Wait for the stamping stage to hand on its remaining events.
+                await stampingTask.ConfigureAwait(false);
+
                 // Dump any events still in the channel (including those sent
                 // while the cancellation was still pending) to the event file.
                 DrainToFile();

@@ -12,7 +12,9 @@ namespace QuareFen.GA4Analytics
     /// </summary>
     internal sealed class CollectUrlBuilder
     {
-        internal const string GA4Host = "https://www.google-analytics.com";
+        // The GA4_HOST environment variable points the library at another server, such as a local stand-in.
+        internal static readonly string GA4Host =
+            Environment.GetEnvironmentVariable("GA4_HOST") ?? "https://www.google-analytics.com";
 
         private readonly List<(string measurementId, string apiSecret, bool debug, string url)> cache = new();
 

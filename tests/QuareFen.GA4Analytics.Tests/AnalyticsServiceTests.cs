@@ -79,15 +79,18 @@ public class AnalyticsServiceTests
         Assert.Equal(time.GetUtcNow().ToUnixTimeSeconds(), (long)Posted("third")["params"]!["session_id"]);
     }
 
+    private void PersistOffline(string eventName)
+    {
+        handler.Respond = FakeGa4Handler.Fail;
+        using var service = NewService();
+        service.SendEvent(Request(eventName, time), Config);
+        WaitUntil(() => File.Exists(PendingEventsFile));
+    }
+
     [Fact]
     public void FailedSend_IsPersisted_AndSentByTheNextRun_UnlessOlderThan72Hours()
     {
-        handler.Respond = FakeGa4Handler.Fail;
-        using (var service = NewService())
-        {
-            service.SendEvent(Request("offline", time), Config);
-            WaitUntil(() => File.Exists(PendingEventsFile));
-        }
+        PersistOffline("offline");
         Assert.Contains("\"offline\"", File.ReadAllText(PendingEventsFile));
 
         handler.Respond = (_, _) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NoContent));
@@ -96,12 +99,7 @@ public class AnalyticsServiceTests
         Assert.Contains(handler.PostedEvents, e => (string)e["name"] == "offline");
         Assert.False(File.Exists(PendingEventsFile));
 
-        handler.Respond = FakeGa4Handler.Fail;
-        using (var service = NewService())
-        {
-            service.SendEvent(Request("stale", time), Config);
-            WaitUntil(() => File.Exists(PendingEventsFile));
-        }
+        PersistOffline("stale");
 
         time.Advance(TimeSpan.FromHours(73));
         var later = new FakeGa4Handler();

@@ -16,7 +16,7 @@ public class AnalyticsServiceTests
     private AnalyticsService NewService(INetworkMonitor monitor = null) =>
         new(folder, logger, handler, time, monitor);
 
-    private string PendingEventsFile => Path.Combine(folder, "PendingEvents.jsonl");
+    private string PendingEventsFile => EventStore.GetFilePath(folder);
 
     private void SendAndWait(AnalyticsService service, string eventName, FakeGa4Handler target = null)
     {
@@ -93,7 +93,7 @@ public class AnalyticsServiceTests
         PersistOffline("offline");
         Assert.Contains("\"offline\"", File.ReadAllText(PendingEventsFile));
 
-        handler.Respond = (_, _) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NoContent));
+        handler.Respond = FakeGa4Handler.Succeed;
         using (var service = NewService())
             SendAndWait(service, "online");
         Assert.Contains(handler.PostedEvents, e => (string)e["name"] == "offline");
@@ -120,7 +120,7 @@ public class AnalyticsServiceTests
         service.SendEvent(Request("retried", time), Config);
         WaitUntil(() => File.Exists(PendingEventsFile));
 
-        handler.Respond = (_, _) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NoContent));
+        handler.Respond = FakeGa4Handler.Succeed;
         int posts = handler.Requests.Count(r => r.Method == HttpMethod.Post);
         Action step = withMonitor
             ? () => monitor.Raise(NetworkConnectivityLevel.InternetReachable)

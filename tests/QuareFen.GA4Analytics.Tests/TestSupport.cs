@@ -10,8 +10,7 @@ internal sealed class FakeGa4Handler : HttpMessageHandler
 {
     public ConcurrentQueue<(HttpMethod Method, Uri Uri, string Body)> Requests { get; } = new();
 
-    public Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> Respond { get; set; } =
-        (_, _) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NoContent));
+    public Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> Respond { get; set; } = Succeed;
 
     public IEnumerable<JsonNode> PostedEvents =>
         Requests.Where(r => r.Method == HttpMethod.Post)
@@ -23,6 +22,9 @@ internal sealed class FakeGa4Handler : HttpMessageHandler
         Requests.Enqueue((request.Method, request.RequestUri!, body));
         return await Respond(request, cancellationToken);
     }
+
+    public static Task<HttpResponseMessage> Succeed(HttpRequestMessage request, CancellationToken token)
+        => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NoContent));
 
     public static Task<HttpResponseMessage> Fail(HttpRequestMessage request, CancellationToken token)
         => Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));

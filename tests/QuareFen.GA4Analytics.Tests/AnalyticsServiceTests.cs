@@ -109,6 +109,29 @@ public class AnalyticsServiceTests
         Assert.Contains(logger.Infos, m => m.Contains("Discarded 1 stale event(s)"));
     }
 
+    [Fact]
+    public void ShutdownBeforePersistedEventsAreLoaded_KeepsThemOnDisk()
+    {
+        PersistOffline("earlier");
+        logger.Infos.Clear();
+
+        var service = NewService();
+        using (var storeMutex = new Mutex(false, $@"Local\QuareFen_GA4_EventStore_{AnalyticsService.Fnv1aHash(folder):X8}"))
+        {
+            // Hold the pending-events file so the sending loop loads it only after shutdown.
+            storeMutex.WaitOne();
+            service.SendEvent(Request("last", time), Config);
+            service.Shutdown(timeoutMs: 500);
+            storeMutex.ReleaseMutex();
+        }
+        WaitUntil(() => logger.Infos.Any(m => m.Contains("during shutdown")));
+        service.Dispose();
+
+        string pending = File.ReadAllText(PendingEventsFile);
+        Assert.Contains("\"earlier\"", pending);
+        Assert.Contains("\"last\"", pending);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

@@ -534,7 +534,9 @@ namespace QuareFen.GA4Analytics
                     continue;
                 }
 
-                sendChannel.Writer.TryWrite(envelope);
+                // A send channel already completed by shutdown takes no more events: keep the event on disk.
+                if (!sendChannel.Writer.TryWrite(envelope))
+                    eventStore.Append(envelope);
             }
 
             LogInfo($"Loaded {persisted.Count - dropped} persisted event(s) from previous session.");

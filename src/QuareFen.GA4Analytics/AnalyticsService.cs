@@ -357,9 +357,9 @@ namespace QuareFen.GA4Analytics
                 if (message.Request != null)
                 {
                     // Stamp the envelope with session data before forwarding to the send stage.
-                    (long count, long startTime) = session.GetSessionInfo();
-                    var stampedEnvelope = new Envelope(message.Config, message.Request);
-                    sendChannel.Writer.TryWrite(stampedEnvelope.WithStampedEvents(count, startTime));
+                    (long sessionId, long engagementTimeMsec) = session.GetSessionInfo();
+                    sendChannel.Writer.TryWrite(
+                        new Envelope(message.Config, message.Request).WithStampedEvents(sessionId, engagementTimeMsec));
                 }
                 // Activation messages (Request == null) stamp the session without forwarding
                 // a bare GA4 event.

@@ -120,7 +120,7 @@ namespace QuareFen.GA4Analytics
         /// </summary>
         public AnalyticsService(string appDataFolder,
             ILogger logger, INetworkMonitor networkMonitor)
-            : this(appDataFolder, logger, (HttpMessageHandler)null, networkMonitor: networkMonitor)
+            : this(appDataFolder, logger, null, networkMonitor: networkMonitor)
         {
         }
 
@@ -269,8 +269,7 @@ namespace QuareFen.GA4Analytics
                 // heartbeat fires.
                 // ValueTask from WaitToReadAsync cannot be awaited twice; cache its AsTask()
                 // and carry it across heartbeat iterations.
-                ValueTask<bool> waitToRead = reader.WaitToReadAsync(token);
-                Task<bool> currentWait = waitToRead.AsTask();
+                Task<bool> currentWait = reader.WaitToReadAsync(token).AsTask();
 
                 // The heartbeat is modeled as a Task.Delay observed via WhenAny so the
                 // loop's sole timing dependency is the injectable TimeProvider.
@@ -294,8 +293,7 @@ namespace QuareFen.GA4Analytics
 
                     wasActive = DrainMessages(reader, session, wasActive);
 
-                    waitToRead = reader.WaitToReadAsync(token);
-                    currentWait = waitToRead.AsTask();
+                    currentWait = reader.WaitToReadAsync(token).AsTask();
                 }
             }
             catch (OperationCanceledException)
@@ -392,8 +390,7 @@ namespace QuareFen.GA4Analytics
                 // Read from the stamped channel until the stamping loop completes it.
                 while (true)
                 {
-                    ValueTask<bool> waitSend = reader.WaitToReadAsync(token);
-                    if (!await waitSend.ConfigureAwait(false))
+                    if (!await reader.WaitToReadAsync(token).ConfigureAwait(false))
                         break; // channel completed
 
                     // Drain all available messages starting with the one that certainly is readable.

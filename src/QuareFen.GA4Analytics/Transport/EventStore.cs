@@ -136,7 +136,7 @@ internal sealed class EventStore : IDisposable
 				File.Delete(eventsFilePath);
 
 				List<Envelope>? envelopes = null;
-				var remaining = (ReadOnlySpan<byte>)bytes;
+				ReadOnlySpan<byte> remaining = bytes;
 				while (remaining.Length > 0)
 				{
 					var newlineIndex = remaining.IndexOf((byte)'\n');

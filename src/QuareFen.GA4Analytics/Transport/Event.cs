@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
+using QuareFen.GA4Analytics.Constants;
 
 namespace QuareFen.GA4Analytics;
 
@@ -44,8 +45,8 @@ public sealed class Event
 	internal Event WithSessionParams(long sessionId, long engagementTimeMsec)
 	{
 		var updated = CloneParams();
-		updated["session_id"] = sessionId;
-		updated["engagement_time_msec"] = engagementTimeMsec;
+		updated[EventParameter.SessionId] = sessionId;
+		updated[EventParameter.EngagementTimeMsec] = engagementTimeMsec;
 
 		return new Event(Name, updated, TimestampMicros);
 	}

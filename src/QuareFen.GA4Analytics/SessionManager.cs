@@ -82,9 +82,9 @@ internal sealed class SessionManager
 
     engagementTimeMsec = this.engagementStopwatch.ElapsedMilliseconds;
 
-    bool wasRunning2 = this.engagementStopwatch.IsRunning;
+    bool stopwatchWasRunning = this.engagementStopwatch.IsRunning;
     this.engagementStopwatch.Reset();
-    if (wasRunning2)
+    if (stopwatchWasRunning)
       this.engagementStopwatch.Start();
 
     this.lastActiveUtcSeconds = nowUtcSeconds;
